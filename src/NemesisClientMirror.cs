@@ -6,7 +6,6 @@ using GameNetcodeStuff;
 using Unity.Netcode;
 using Dissonance;
 using Dissonance.Audio.Capture;
-using Dissonance.Datastructures;
 
 namespace NemesisMod
 {

@@ -475,7 +475,7 @@ namespace NemesisMod
         /// 16-bit mono PCM with a 44-byte header. Example: 4 s at 48000 Hz is 192000 samples,
         /// giving 384000 data bytes, a RIFF size of 384036 and a byte rate of 96000.
         /// </summary>
-        private byte[] ConvertSamplesToWav(float[] samples, int sampleRate)
+        internal byte[] ConvertSamplesToWav(float[] samples, int sampleRate)
         {
             using (MemoryStream stream = new MemoryStream())
             using (BinaryWriter writer = new BinaryWriter(stream))
