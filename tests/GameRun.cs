@@ -63,12 +63,12 @@ namespace Tests
             foreach (string command in commands) Game.Execute(command);
         }
 
-        /// <summary>Runs frames until a line holds the text, for at most the given seconds of the game and of the clock.</summary>
-        public bool WaitFor(string text, float seconds)
+        /// <summary>Runs frames until that many lines hold the text, for at most the given seconds of the game and of the clock.</summary>
+        public bool WaitFor(string text, float seconds, int times = 1)
         {
             Stopwatch clock = Stopwatch.StartNew();
             float elapsed = 0f;
-            while (!Saw(text))
+            while (Count(text) < times)
             {
                 if (elapsed > seconds && clock.Elapsed.TotalSeconds > seconds) return false;
                 Game.Frame();
@@ -92,6 +92,21 @@ namespace Tests
             Run($"node {x} {z}", "land", "time 0.5");
             if (!WaitFor("[NEMESIS SPAWN]", 3f)) throw new Exception("O Nemesis nao apareceu");
             Game.Frame();
+        }
+
+        /// <summary>A 48 kHz WAV: a 220 Hz tone of that amplitude for the voiced seconds, then silence.</summary>
+        public string Wav(string name, float voicedSeconds, float totalSeconds, float amplitude = 0.3f)
+        {
+            string path = Path.Combine(Root, name);
+            using (var writer = new NAudio.Wave.WaveFileWriter(path, new NAudio.Wave.WaveFormat(48000, 16, 1)))
+            {
+                for (int i = 0; i < (int)(totalSeconds * 48000); i++)
+                {
+                    float sample = i < voicedSeconds * 48000 ? amplitude * (float)Math.Sin(2 * Math.PI * 220 * i / 48000) : 0f;
+                    writer.WriteSample(i == 0 ? Math.Max(sample, amplitude) : sample);
+                }
+            }
+            return path;
         }
 
         public void Dispose()

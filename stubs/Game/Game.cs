@@ -30,9 +30,19 @@ namespace GameStandIn
         private readonly List<GameObject> nodes = new List<GameObject>();
         private readonly Stopwatch realClock = Stopwatch.StartNew();
         private double realFrames;
+        private bool realTime;
 
         /// <summary>Paces frames to the wall clock, as the game runs; off, frames run as fast as they can.</summary>
-        public bool RealTime { get; set; }
+        public bool RealTime
+        {
+            get => realTime;
+            set
+            {
+                realTime = value;
+                realFrames = 0;
+                realClock.Restart();
+            }
+        }
         public bool Quit { get; private set; }
 
         /// <summary>hostPort above 0 accepts clients there; clientPort above 0 joins that host instead.</summary>
