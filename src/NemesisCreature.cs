@@ -626,20 +626,20 @@ namespace NemesisMod
                     {
                         UpdateAnimations(true, false);
                     }
-
-                    // Broadcast state to all clients ~10x/s
-                    netSyncTimer -= Time.deltaTime;
-                    if (netSyncTimer <= 0f)
-                    {
-                        netSyncTimer = 0.1f;
-                        // Reads back the bools UpdateAnimations just set, so remote clients get
-                        // exactly the local animation state.
-                        bool nWalk = customAnimator != null && customAnimator.GetBool("IsWalking");
-                        bool nRun = customAnimator != null && customAnimator.GetBool("IsRunning");
-                        NemesisNetwork.BroadcastState(base.transform.position, base.transform.eulerAngles.y,
-                            nWalk, nRun, isHuntingInDarkness, stunTimer > 0f);
-                    }
                 }
+            }
+
+            // Broadcast state to all clients ~10x/s, in every state (patrol, stun and door pauses too)
+            netSyncTimer -= Time.deltaTime;
+            if (netSyncTimer <= 0f)
+            {
+                netSyncTimer = 0.1f;
+                // Reads back the bools UpdateAnimations just set, so remote clients get
+                // exactly the local animation state.
+                bool nWalk = customAnimator != null && customAnimator.GetBool("IsWalking");
+                bool nRun = customAnimator != null && customAnimator.GetBool("IsRunning");
+                NemesisNetwork.BroadcastState(base.transform.position, base.transform.eulerAngles.y,
+                    nWalk, nRun, isHuntingInDarkness, stunTimer > 0f);
             }
         }
 

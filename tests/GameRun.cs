@@ -36,11 +36,12 @@ namespace Tests
             return this;
         }
 
-        public GameRun Start(bool realTime = false, string withheldModel = null, int seed = 7)
+        /// <summary>Starts the game; with a client port it joins the host listening there.</summary>
+        public GameRun Start(bool realTime = false, string withheldModel = null, int seed = 7, int clientPort = 0)
         {
             UnityEngine.Random.InitState(seed);
             lock (lines) lines.Clear();
-            Game = new Game(Root, 0, 0, GeminiKey, AzureKey, withheldModel, Record) { RealTime = realTime };
+            Game = new Game(Root, 0, clientPort, GeminiKey, AzureKey, withheldModel, Record) { RealTime = realTime };
             return this;
         }
 
@@ -64,11 +65,13 @@ namespace Tests
         }
 
         /// <summary>Runs frames until that many lines hold the text, for at most the given seconds of the game and of the clock.</summary>
-        public bool WaitFor(string text, float seconds, int times = 1)
+        public bool WaitFor(string text, float seconds, int times = 1) => RunUntil(() => Count(text) >= times, seconds);
+
+        public bool RunUntil(Func<bool> done, float seconds)
         {
             Stopwatch clock = Stopwatch.StartNew();
             float elapsed = 0f;
-            while (Count(text) < times)
+            while (!done())
             {
                 if (elapsed > seconds && clock.Elapsed.TotalSeconds > seconds) return false;
                 Game.Frame();
