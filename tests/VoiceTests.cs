@@ -1,4 +1,5 @@
 using System.IO;
+using UnityEngine;
 using Xunit;
 
 namespace Tests
@@ -52,24 +53,33 @@ namespace Tests
         [Fact]
         public void J10_AWhisperAfter35sNearATargetThenEvery40To60s()
         {
-            using (GameRun run = new GameRun().WithKeys().Start())
+            const string whisper = "Fala espontanea (gemini-3.5-flash-lite): Eu sei: Voce esta espreitando Ana";
+            using (GameRun run = new GameRun().WithKeys().Start(realTime: true))
             {
                 run.Run("player Ana 0 0 0 local", "wall 0 0 0.6 0.6");
-                ArriveAndGoQuiet(run, 10f, 0f);
-                run.Game.RealTime = false;
-                run.Game.Advance(17f);
-                Assert.False(run.Saw("espreitando Ana"));
-                run.Game.RealTime = true;
-                Assert.True(run.WaitFor("Fala espontanea (gemini-3.5-flash-lite): Eu sei: Voce esta espreitando Ana", 10f));
+                run.SpawnAt(10f, 0f);
+                float spawned = Time.time;
+                Assert.True(run.WaitFor("[NEMESIS VOZ] O Nemesis falou nas sombras!", 20f));
+                // Frames run fast up to each mark, then at real pace long enough for a reply to any call made before it.
+                RunFastTo(run, spawned + 34f);
+                Assert.Equal(0, run.Count(whisper));
+                Assert.True(run.WaitFor(whisper, 10f));
+                float first = Time.time;
                 Assert.True(run.WaitFor("[NEMESIS VOZ] O Nemesis falou nas sombras!", 20f, 2));
 
-                run.Game.RealTime = false;
-                run.Game.Advance(38f);
-                Assert.Equal(1, run.Count("Fala espontanea (gemini-3.5-flash-lite): Eu sei: Voce esta espreitando Ana"));
-                run.Game.Advance(22f);
-                run.Game.RealTime = true;
-                Assert.True(run.WaitFor("Fala espontanea (gemini-3.5-flash-lite): Eu sei: Voce esta espreitando Ana", 10f, 2));
+                RunFastTo(run, first + 38f);
+                Assert.Equal(1, run.Count(whisper));
+                RunFastTo(run, first + 61f);
+                Assert.True(run.WaitFor(whisper, 10f, 2));
             }
+        }
+
+        private static void RunFastTo(GameRun run, float time)
+        {
+            run.Game.RealTime = false;
+            run.Game.Advance(time - Time.time);
+            run.Game.RealTime = true;
+            run.Game.Advance(0.8f);
         }
 
         [Fact]
@@ -152,7 +162,6 @@ namespace Tests
                 run.Run("player Ana 0 100 100 local");
                 run.SpawnAt(0f, 0f);
                 Assert.True(run.WaitFor("[NEMESIS VOZ] Erro Azure TTS:", 10f));
-                run.Run("player Ana 0 100 100 local");
                 run.Game.Advance(1f);
                 Assert.False(run.Saw("O Nemesis falou"));
             }

@@ -55,15 +55,15 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
-        public string SourceName { get; }
+        private readonly string sourceName;
 
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
 
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
 
-        private void Log(string level, object data) => World.Print($"[{level,-7}:{SourceName,10}] {data}");
+        private void Log(string level, object data) => World.Print($"[{level,-7}:{sourceName,10}] {data}");
     }
 }
 
@@ -71,10 +71,6 @@ namespace BepInEx.Configuration
 {
     public sealed class ConfigEntry<T>
     {
-        public string Section { get; internal set; }
-        public string Key { get; internal set; }
-        public string Description { get; internal set; }
-        public T DefaultValue { get; internal set; }
         public T Value { get; set; }
     }
 
@@ -104,7 +100,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var entry = new ConfigEntry<T> { Section = section, Key = key, Description = description, DefaultValue = defaultValue, Value = defaultValue };
+            var entry = new ConfigEntry<T> { Value = defaultValue };
             if (values.TryGetValue((section, key), out string text))
             {
                 entry.Value = (T)Convert.ChangeType(text, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
@@ -114,7 +110,7 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        public void Save()
+        private void Save()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             var lines = new List<string>();

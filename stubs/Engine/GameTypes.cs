@@ -75,9 +75,9 @@ public class FlashlightItem : GrabbableObject
 public class DoorLock : MonoBehaviour
 {
     public bool isLocked;
-    internal int enemyOpenRequests;
 
-    public void OpenDoorAsEnemyServerRpc() => enemyOpenRequests++;
+    // The server's side of the request; the trigger's animation then opens the door.
+    public void OpenDoorAsEnemyServerRpc() => World.Print($"[PORTA] Pedido do inimigo para abrir {gameObject.name} em {transform.position}");
 }
 
 public class AnimatedObjectTrigger : MonoBehaviour

@@ -36,8 +36,6 @@ namespace Unity.Netcode
             this.maxSize = Math.Max(size, maxSize);
         }
 
-        public int Length => (int)stream.Length;
-
         public void WriteValueSafe<T>(in T value) where T : unmanaged => Write(MemoryMarshal.AsBytes(new[] { value }.AsSpan()).ToArray());
 
         public void WriteValueSafe(byte[] value)
