@@ -24,8 +24,8 @@ namespace Dissonance
             lock (subscribers) subscribers.Remove(listener);
         }
 
-        /// <summary>Speaks a WAV file into the microphone; returns the thread doing it.</summary>
-        internal Thread Say(string wavPath)
+        /// <summary>Speaks a WAV file into the microphone.</summary>
+        internal void Say(string wavPath)
         {
             var thread = new Thread(() =>
             {
@@ -48,7 +48,6 @@ namespace Dissonance
                 }
             }) { IsBackground = true };
             thread.Start();
-            return thread;
         }
     }
 }
