@@ -79,6 +79,15 @@ namespace Tests
                 Assert.True(client.RunUntil(() => Vector3.Distance(Mirror.transform.position, new Vector3(1.2f, 0f, 0f)) < 0.05f, 10f));
                 Assert.True(Mirror.GetComponentInChildren<Animator>() != null);
 
+                // The level's navigation leaves with the ship: the host's creature goes quiet and the mirror stays gone.
+                host.Send("leave");
+                Assert.True(client.RunUntil(() => host.Saw("[JOGO] A nave decolou."), 5f));
+                client.Game.Advance(0.5f);
+                client.Run("leave");
+                client.Game.Advance(2f);
+                Assert.Null(Mirror);
+                Assert.Equal(1, client.Count("Espelho criado!"));
+
                 // J2: never on a client.
                 Assert.False(client.Saw("[NEMESIS SPAWN]"));
                 Assert.Null(client.Creature);

@@ -343,7 +343,7 @@ namespace UnityEngine.AI
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
     }
 
-    /// <summary>The floor y = 0 is walkable everywhere.</summary>
+    /// <summary>While the level is loaded, the floor y = 0 is walkable everywhere; otherwise nothing is.</summary>
     public static class NavMesh
     {
         public const int AllAreas = -1;
@@ -351,7 +351,7 @@ namespace UnityEngine.AI
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
             hit = new NavMeshHit { position = new Vector3(sourcePosition.x, 0f, sourcePosition.z) };
-            return Math.Abs(sourcePosition.y) <= maxDistance;
+            return World.LevelLoaded && Math.Abs(sourcePosition.y) <= maxDistance;
         }
     }
 
@@ -370,7 +370,7 @@ namespace UnityEngine.AI
         public float baseOffset { get; set; }
         public ObstacleAvoidanceType obstacleAvoidanceType { get; set; }
         public bool isStopped { get; set; }
-        public bool isOnNavMesh => Math.Abs(transform.position.y) < 0.01f;
+        public bool isOnNavMesh => World.LevelLoaded && Math.Abs(transform.position.y) < 0.01f;
 
         // Setting a zero velocity halts the agent for the current frame.
         public Vector3 velocity

@@ -136,6 +136,8 @@ namespace GameStandIn
                 case "land":
                     round.inShipPhase = false;
                     rounds.insideAINodes = nodes.ToArray();
+                    World.LevelLoaded = true;
+                    clock.normalizedTimeOfDay = 0f;
                     World.Print("[JOGO] Alavanca puxada: a nave pousou.");
                     break;
                 case "time":
@@ -143,6 +145,7 @@ namespace GameStandIn
                     break;
                 case "leave":
                     round.inShipPhase = true;
+                    World.LevelLoaded = false;
                     World.Print("[JOGO] A nave decolou.");
                     break;
                 case "say":

@@ -40,8 +40,9 @@ namespace GameStandIn
             {
                 while (!game.Quit && !commands.IsCompleted)
                 {
+                    // One command a frame, as a player at the keyboard would give them.
                     if (commands.TryTake(out string command)) game.Execute(command);
-                    else game.Frame();
+                    game.Frame();
                 }
             }
             return 0;
