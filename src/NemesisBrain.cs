@@ -301,8 +301,9 @@ namespace NemesisMod
 
         #region Consolidação de Final de Partida
         /// <summary>
-        /// Needs at least 3 session events and a key. The events are cleared only after a non-empty
-        /// summary is saved, so a failed request leaves them in place for a later call.
+        /// Needs at least 3 session events and a key. The events sent are cleared only after a
+        /// non-empty summary is saved, so a failed request leaves them in place for a later call,
+        /// and events added while it runs stay for the next summary.
         /// </summary>
         public static async Task SummarizeAndSaveMatchAsync()
         {
@@ -311,6 +312,7 @@ namespace NemesisMod
             string apiKey = Plugin.GeminiApiKey.Value?.Trim();
             if (string.IsNullOrWhiteSpace(apiKey) || apiKey == "COLE_SUA_CHAVE_GEMINI_AQUI") return;
 
+            int summarizedCount = NemesisMemory.CurrentSessionEvents.Count;
             string sessionLog = string.Join("\n", NemesisMemory.CurrentSessionEvents);
             string summaryPrompt = "Analise este registro de uma partida de Lethal Company e escreva UMA UNICA frase curta resumindo o fato mais marcante, quem morreu ou o que os jogadores falaram, para voce lembrar na proxima vez que encontra-los:\n\n" + sessionLog;
             string escapedPrompt = EscapeJson(summaryPrompt);
@@ -325,7 +327,7 @@ namespace NemesisMod
                 if (!string.IsNullOrEmpty(summary))
                 {
                     NemesisMemory.SavePermanentMemory(summary);
-                    NemesisMemory.CurrentSessionEvents.Clear();
+                    NemesisMemory.CurrentSessionEvents.RemoveRange(0, summarizedCount);
                 }
             }
         }

@@ -119,6 +119,8 @@ namespace NemesisMod
             Instance.voiceSource.pitch = 0.92f;
             Instance.voiceSource.volume = 1.0f;
             Instance.voiceSource.PlayOneShot(bouncedClip);
+            // Freed once played; the slower pitch lengthens the playing time.
+            UnityEngine.Object.Destroy(bouncedClip, bouncedClip.length / 0.92f);
             Plugin.Log.LogInfo("[NEMESIS CLIENTE] Reproduzindo voz 3D do Nemesis!");
         }
 

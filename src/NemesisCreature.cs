@@ -101,9 +101,9 @@ namespace NemesisMod
 
             if (!isWaitingForSpawnTime && RoundManager.Instance != null)
             {
-                // A static method cannot run a coroutine itself; RoundManager hosts it, so it
-                // outlives any creature instance.
-                RoundManager.Instance.StartCoroutine(WaitUntil333PMAndSpawn());
+                // A static method cannot run a coroutine itself; the listener, which lives across
+                // scenes, hosts it, so it outlives any creature instance and sees RoundManager go.
+                NemesisListener.Instance.StartCoroutine(WaitUntil333PMAndSpawn());
             }
         }
 

@@ -249,16 +249,18 @@ namespace NemesisMod
         // --- PROCESSAMENTO REMOTO DE VOZ (Executado exclusivamente pelo Host) ---
         public void ProcessRemoteClientVoice(GameNetcodeStuff.PlayerControllerB speakerPlayer, string speakerUsername, byte[] wavBytes, int sampleRate)
         {
-            if (!NemesisNetwork.IsHost || isThinking) return;
+            if (!NemesisNetwork.IsHost || isThinking || NemesisBrain.IsBusySpeaking || Time.time < NemesisBrain.GlobalSpeechCooldown) return;
             StartCoroutine(RemoteVoiceWrapperRoutine(speakerPlayer, speakerUsername, wavBytes, sampleRate));
         }
 
         IEnumerator RemoteVoiceWrapperRoutine(GameNetcodeStuff.PlayerControllerB speakerPlayer, string speakerUsername, byte[] wavBytes, int sampleRate)
         {
-            // Blocks a second remote phrase from starting while this one is transcribed and
-            // answered.
+            // Blocks a second remote phrase, and the host's own, from starting while this one is
+            // transcribed and answered.
             isThinking = true;
+            NemesisBrain.IsBusySpeaking = true;
             yield return StartCoroutine(ProcessTranscribedVoiceRoutine(speakerPlayer, speakerUsername, wavBytes, sampleRate));
+            NemesisBrain.IsBusySpeaking = false;
             cooldownTimer = 6.0f; // Garante o respiro de 6s do Host após finalizar a conversa
             isThinking = false;
         }
@@ -447,6 +449,8 @@ namespace NemesisMod
             src.volume = 1.0f;
             
             src.PlayOneShot(clip);
+            // Freed once played; the slower pitch lengthens the playing time.
+            UnityEngine.Object.Destroy(clip, clip.length / src.pitch);
             Plugin.Log.LogInfo("[NEMESIS VOZ] O Nemesis falou nas sombras!");
         }
 

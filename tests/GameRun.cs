@@ -36,12 +36,12 @@ namespace Tests
             return this;
         }
 
-        /// <summary>Starts the game; with a client port it joins the host listening there.</summary>
-        public GameRun Start(bool realTime = false, string withheldModel = null, int seed = 7, int clientPort = 0)
+        /// <summary>Starts the game; with a host port clients may join it, with a client port it joins the host listening there.</summary>
+        public GameRun Start(bool realTime = false, string withheldModel = null, int seed = 7, int clientPort = 0, int hostPort = 0)
         {
             UnityEngine.Random.InitState(seed);
             lock (lines) lines.Clear();
-            Game = new Game(Root, 0, clientPort, GeminiKey, AzureKey, withheldModel, Record) { RealTime = realTime };
+            Game = new Game(Root, hostPort, clientPort, GeminiKey, AzureKey, withheldModel, Record) { RealTime = realTime };
             return this;
         }
 

@@ -11,24 +11,34 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The host's game stand-in in a process of its own: the other machine of the match.</summary>
-    public sealed class HostProcess : IDisposable
+    /// <summary>A game stand-in in a process of its own, host or client: the other machine of the match.</summary>
+    public sealed class GameProcess : IDisposable
     {
         private readonly Process process;
         private readonly List<string> lines = new List<string>();
         public int Port { get; }
         public string Root { get; }
 
-        public HostProcess(params string[] commands)
+        public static GameProcess Host(params string[] commands) => new GameProcess("--host", FreePort(), commands);
+
+        public static GameProcess Client(int port, params string[] commands) => new GameProcess("--client", port, commands);
+
+        public static int FreePort()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            return port;
+        }
+
+        private GameProcess(string role, int port, string[] commands)
+        {
+            Port = port;
             Root = new GameRun().WithKeys().Root;
 
             ProcessStartInfo info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
-            foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Game.dll"), "--root", Root, "--host", Port.ToString(), "--gemini-key", GameRun.GeminiKey, "--azure-key", GameRun.AzureKey })
+            foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Game.dll"), "--root", Root, role, Port.ToString(), "--gemini-key", GameRun.GeminiKey, "--azure-key", GameRun.AzureKey })
             {
                 info.ArgumentList.Add(arg);
             }
@@ -39,9 +49,11 @@ namespace Tests
             Send(commands);
         }
 
-        public bool Saw(string text)
+        public bool Saw(string text) => Count(text) > 0;
+
+        public int Count(string text)
         {
-            lock (lines) return lines.Any(l => l.Contains(text));
+            lock (lines) return lines.Count(l => l.Contains(text));
         }
 
         public void Send(params string[] commands)
@@ -66,7 +78,7 @@ namespace Tests
         [Fact]
         public void J14_TheClientsMirrorFollowsTheHostsCreatureAndSoundsLikeIt()
         {
-            using (HostProcess host = new HostProcess("player Ana 0 100 100 local", "player Bia 1 0 0", "wall 0 0 0.6 0.6", "node 8 0", "land"))
+            using (GameProcess host = GameProcess.Host("player Ana 0 100 100 local", "player Bia 1 0 0", "wall 0 0 0.6 0.6", "node 8 0", "land"))
             using (GameRun client = new GameRun().Start(realTime: true, clientPort: host.Port))
             {
                 client.Run("player Ana 0 100 100", "player Bia 1 0 0 local", "land", "time 0.5");
@@ -98,7 +110,7 @@ namespace Tests
         public void Mirror_IsACapsuleWhenTheClientHasNoBundle()
         {
             string bundle = Path.Combine(AppContext.BaseDirectory, "nemesisbundle");
-            using (HostProcess host = new HostProcess("player Ana 0 100 100 local", "node 0 0", "node 20 0", "land", "time 0.5"))
+            using (GameProcess host = GameProcess.Host("player Ana 0 100 100 local", "node 0 0", "node 20 0", "land", "time 0.5"))
             {
                 GameRun client = new GameRun();
                 File.Move(bundle, bundle + ".fora");
@@ -126,7 +138,7 @@ namespace Tests
         [Fact]
         public void J15_AKillReachesOnlyTheClientWhoseLocalPlayerHasThatId()
         {
-            using (HostProcess host = new HostProcess("player Ana 0 100 100 local", "player Caio 2 0 0", "player Bia 1 0 15", "node 6 0", "land"))
+            using (GameProcess host = GameProcess.Host("player Ana 0 100 100 local", "player Caio 2 0 0", "player Bia 1 0 15", "node 6 0", "land"))
             using (GameRun client = new GameRun().Start(realTime: true, clientPort: host.Port))
             {
                 client.Run("player Caio 2 0 0", "player Bia 1 0 15 local");
@@ -146,7 +158,7 @@ namespace Tests
         [Fact]
         public void J16_AClientsHitOnTheMirrorHitsTheHostsCreature()
         {
-            using (HostProcess host = new HostProcess("player Ana 0 100 100 local", "player Bia 1 0 0", "wall 0 0 0.6 0.6", "node 6 0", "land", "time 0.5"))
+            using (GameProcess host = GameProcess.Host("player Ana 0 100 100 local", "player Bia 1 0 0", "wall 0 0 0.6 0.6", "node 6 0", "land", "time 0.5"))
             using (GameRun client = new GameRun().Start(realTime: true, clientPort: host.Port))
             {
                 client.Run("player Bia 1 0 0 local");
@@ -162,21 +174,36 @@ namespace Tests
         [Fact]
         public void J12_AClientsVoiceNearTheMirrorIsAnsweredByTheHostNamingThatPlayer()
         {
-            using (HostProcess host = new HostProcess("player Ana 0 100 100 local", "player Bia 1 0 0", "wall 0 0 0.6 0.6", "node 8 0", "land", "time 0.5"))
-            using (GameRun client = new GameRun().Start(realTime: true, clientPort: host.Port))
+            int port = GameProcess.FreePort();
+            using (GameRun host = new GameRun().WithKeys().Start(hostPort: port))
+            using (GameProcess client = GameProcess.Client(port, "player Ana 0 100 100", "player Bia 1 0 0 local"))
             {
-                client.Run("player Bia 1 0 0 local");
-                Assert.True(client.RunUntil(() => host.Saw("[NEMESIS VOZ] O Nemesis falou nas sombras!"), 20f));
-                Assert.True(client.WaitFor("[NEMESIS CLIENTE] Espelho criado!", 5f));
-                Assert.True(client.WaitFor("Conectado com sucesso ao sistema de voz", 5f));
-                client.Game.Advance(0.5f);
-                int heard = client.Count("[NEMESIS CLIENTE] Reproduzindo voz 3D do Nemesis!");
-                client.Run($"say {client.Wav("ola.wav", 1.5f, 3.5f)}");
-                Assert.True(client.WaitFor("[NEMESIS REDE] Enviando fala 16kHz ao Host (", 10f));
-                Assert.True(client.WaitFor("[NEMESIS CLIENTE] Reproduzindo voz 3D do Nemesis!", 20f, heard + 1));
+                host.Run("player Ana 0 100 100 local", "player Bia 1 0 0", "wall 0 0 0.6 0.6");
+                VoiceTests.ArriveAndGoQuiet(host, 8f, 0f);
+                Assert.True(host.RunUntil(() => client.Saw("[NEMESIS CLIENTE] Espelho criado!") && client.Saw("Conectado com sucesso ao sistema de voz"), 5f));
+                int heard = client.Count("[SOM] NemesisClientMirror: NemesisRemoteVoice");
+
+                // The host's game stands still in its own 4 s recording until the client's phrase has come.
+                host.Game.RealTime = false;
+                host.Run($"say {host.Wav("ana.wav", 2f, 3.5f)}");
+                Thread.Sleep(100);
+                host.Game.Frame();
+                Assert.True(host.Saw("[NEMESIS OUVIDO] Voz detectada! Escutando por 4 segundos"));
+                client.Send($"say {host.Wav("bia.wav", 1.5f, 3.5f)}");
+                for (int i = 0; i < 200 && !client.Saw("[NEMESIS REDE] Enviando fala 16kHz ao Host ("); i++) Thread.Sleep(50);
+                Thread.Sleep(300);
+                host.Game.Frame();
+                Assert.True(host.Saw("[NEMESIS REDE] Fala recebida do cliente 1"));
+                host.Game.Advance(4f);
+
+                // Only the client's phrase is answered; the host's own is dropped while that reply is made.
+                host.Game.RealTime = true;
+                Assert.True(host.RunUntil(() => client.Count("[SOM] NemesisClientMirror: NemesisRemoteVoice") > heard, 20f));
                 Assert.True(host.Saw("[NEMESIS OUVIDO] Bia disse: \"Eu falei por 1,5 segundos em 1 trecho.\""));
                 Assert.True(host.Saw("Resposta gerada (gemini-3.5-flash-lite): Bia, eu ouvi voce dizer"));
-                Assert.True(client.Saw("[SOM] NemesisClientMirror: NemesisRemoteVoice"));
+                Assert.True(client.Saw("[NEMESIS CLIENTE] Reproduzindo voz 3D do Nemesis!"));
+                host.Game.Advance(2f);
+                Assert.False(host.Saw("Ana disse"));
             }
         }
     }

@@ -70,6 +70,28 @@ namespace Tests
         }
 
         [Fact]
+        public void J2_ARoundManagerGoneMidWaitLetsTheNextLandingSpawn()
+        {
+            using (GameRun run = new GameRun().Start())
+            {
+                run.Run("player Ana 0 100 100 local", "node 5 5", "land");
+                run.Game.Advance(2f);
+                // Leaving to the menu unloads the round's RoundManager while the creature is awaited; the next match makes a new one.
+                UnityEngine.GameObject[] nodes = RoundManager.Instance.insideAINodes;
+                UnityEngine.Object.Destroy(RoundManager.Instance.gameObject);
+                run.Game.Advance(2f);
+                run.Run("leave");
+                run.Game.Advance(1f);
+                RoundManager next = new UnityEngine.GameObject("RoundManager").AddComponent<RoundManager>();
+                run.Run("land");
+                next.insideAINodes = nodes;
+                run.Run("time 0.5");
+                run.Game.Advance(3f);
+                Assert.True(run.Saw("[NEMESIS SPAWN] 3:33 PM! Entidade unica materializada em: (5.00, 0.00, 5.00)"));
+            }
+        }
+
+        [Fact]
         public void J3_WithNoPlayerInReachItWalksTowardAnAiNode()
         {
             using (GameRun run = new GameRun().Start())

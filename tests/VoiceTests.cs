@@ -8,7 +8,7 @@ namespace Tests
     public class VoiceTests
     {
         /// <summary>Lets the creature arrive and finish its arrival speech, then runs past the 15 s shared cool-down.</summary>
-        private static void ArriveAndGoQuiet(GameRun run, float x, float z)
+        internal static void ArriveAndGoQuiet(GameRun run, float x, float z)
         {
             run.Game.RealTime = true;
             run.SpawnAt(x, z);
