@@ -94,10 +94,7 @@ namespace NemesisMod
             hasSpawnedToday = false;
 
             // Single living entity check: if an instance already exists, destroy the previous one
-            if (ActiveInstance != null || UnityEngine.Object.FindObjectOfType<NemesisCreature>() != null)
-            {
-                if (ActiveInstance != null) UnityEngine.Object.Destroy(ActiveInstance.gameObject);
-            }
+            if (ActiveInstance != null) UnityEngine.Object.Destroy(ActiveInstance.gameObject);
 
             if (!isWaitingForSpawnTime && RoundManager.Instance != null)
             {
@@ -114,7 +111,7 @@ namespace NemesisMod
             isWaitingForSpawnTime = true;
             Plugin.Log.LogInfo("[NEMESIS RELOGIO] Aguardando o pouso da nave para iniciar contagem ate as 3:33 PM...");
 
-            // PASSO 1: Aguardar a nave chegar/pousar no planeta (entrar em fase shipInPhase = false)
+            // PASSO 1: Aguardar a nave chegar/pousar no planeta (entrar em fase inShipPhase = false)
             while (StartOfRound.Instance == null || StartOfRound.Instance.inShipPhase)
             {
                 // If RoundManager is gone, the wait is abandoned rather than polling forever.
@@ -201,9 +198,9 @@ namespace NemesisMod
             agent.obstacleAvoidanceType = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
 
             // Instantiate Custom 3D Model
-            GameObject model = UnityEngine.Object.Instantiate<GameObject>(NemesisVisualPrefab, base.transform);
-            model.transform.localPosition = UnityEngine.Vector3.zero;
-            model.transform.localRotation = UnityEngine.Quaternion.identity;
+            GameObject model = UnityEngine.Object.Instantiate(NemesisVisualPrefab, transform);
+            model.transform.localPosition = Vector3.zero;
+            model.transform.localRotation = Quaternion.identity;
 
             // Configure custom animator
             customAnimator = model.GetComponentInChildren<Animator>();
@@ -283,7 +280,6 @@ namespace NemesisMod
             voiceSource.rolloffMode = AudioRolloffMode.Linear;
 
             stepSource = gameObject.AddComponent<AudioSource>();
-            stepSource.spatialBlend = 1.0f;
             stepSource.spatialBlend = 1.0f;
             stepSource.maxDistance = 24f;
             stepSource.minDistance = 2f;
@@ -401,7 +397,7 @@ namespace NemesisMod
                 {
                     // The 22 m radius also gates the whispers, which repeat every 40 to 60 s after
                     // the first 35 s.
-                    float distance = Vector3.Distance(base.transform.position, targetPlayer.transform.position);
+                    float distance = Vector3.Distance(transform.position, targetPlayer.transform.position);
                     bool playerInDark = IsPlayerInDarkness(targetPlayer);
 
                     // Spontaneous threatening whisper when stalking nearby
@@ -421,7 +417,7 @@ namespace NemesisMod
 
                     // Sight runs from 1.9 m on the creature to 1.4 m on the player; any blocking
                     // collider cancels attacks, glaring and close retreats.
-                    Vector3 nemesisEyeLevel = base.transform.position + Vector3.up * 1.9f;
+                    Vector3 nemesisEyeLevel = transform.position + Vector3.up * 1.9f;
                     Vector3 targetEyeLevel = targetPlayer.transform.position + Vector3.up * 1.4f;
                     bool isBlockedByWall = Physics.Linecast(nemesisEyeLevel, targetEyeLevel, StartOfRound.Instance.collidersAndRoomMaskAndDefault);
 
@@ -468,7 +464,7 @@ namespace NemesisMod
                                 NemesisMemory.AddSessionEvent($"Nemesis atacou e matou {victimName} na escuridao!");
                                 // Example: a forward push of 8 plus 3 upward gives a launch vector
                                 // of length about 8.54.
-                                Vector3 force = base.transform.forward * 8f + Vector3.up * 3f;
+                                Vector3 force = transform.forward * 8f + Vector3.up * 3f;
                                 // Only the local player is killed directly; any other victim's
                                 // death goes through the network broadcast.
                                 if (targetPlayer == GameNetworkManager.Instance.localPlayerController)
@@ -486,8 +482,8 @@ namespace NemesisMod
                             agent.isStopped = true;
                             if (!isBlockedByWall)
                             {
-                                Vector3 lookAtPos = new Vector3(targetPlayer.transform.position.x, base.transform.position.y, targetPlayer.transform.position.z);
-                                base.transform.LookAt(lookAtPos);
+                                Vector3 lookAtPos = new Vector3(targetPlayer.transform.position.x, transform.position.y, targetPlayer.transform.position.z);
+                                transform.LookAt(lookAtPos);
                             }
                         }
                     }
@@ -517,7 +513,7 @@ namespace NemesisMod
                         }
 
                         // STARTLED REACT TO FLASHLIGHT: Startled retreat when player aims light right at us
-                        Vector3 toNemesis = base.transform.position - targetPlayer.transform.position;
+                        Vector3 toNemesis = transform.position - targetPlayer.transform.position;
                         Vector3 directionToUs = toNemesis.normalized;
                         // Facing test against the player's eye direction: a dot above 0.65 means
                         // the creature is within about 49.5 degrees of where the player looks.
@@ -530,12 +526,11 @@ namespace NemesisMod
                             startledRetreatTimer = 2.2f;
                             
                             // Dynamic sprint retreat behind cover
-                            Vector3 awayFromPlayer = directionToUs;
-                            // Cross(up, away) is horizontal and perpendicular to the flee
+                            // Cross(up, directionToUs) is horizontal and perpendicular to the flee
                             // direction. With 18 m back and 7 m to a random side, the target is
-                            // about 19.3 m away (sqrt(18² + 7²)) when away is level.
-                            Vector3 sideStep = Vector3.Cross(Vector3.up, awayFromPlayer) * (UnityEngine.Random.value > 0.5f ? 7.0f : -7.0f);
-                            Vector3 desiredCoverPosition = base.transform.position + (awayFromPlayer * 18.0f) + sideStep;
+                            // about 19.3 m away (sqrt(18² + 7²)) when the direction is level.
+                            Vector3 sideStep = Vector3.Cross(Vector3.up, directionToUs) * (UnityEngine.Random.value > 0.5f ? 7.0f : -7.0f);
+                            Vector3 desiredCoverPosition = transform.position + (directionToUs * 18.0f) + sideStep;
 
                             NavMeshHit hitCover;
                             // If no NavMesh point lies within 10 m, the timer is still set. The
@@ -562,8 +557,7 @@ namespace NemesisMod
                             // Normal tactical retreat when player comes too close
                             agent.isStopped = false;
                             agent.speed = 4.5f;
-                            Vector3 awayFromPlayer = directionToUs;
-                            Vector3 runPos = base.transform.position + (awayFromPlayer * 10f);
+                            Vector3 runPos = transform.position + (directionToUs * 10f);
                             NavMeshHit hit;
                             if (NavMesh.SamplePosition(runPos, out hit, 8.0f, NavMesh.AllAreas))
                             {
@@ -574,8 +568,8 @@ namespace NemesisMod
                         {
                             // Optimal hunting distance: stop, turn around, and glare at player
                             agent.isStopped = true;
-                            Vector3 lookAtPos = new Vector3(targetPlayer.transform.position.x, base.transform.position.y, targetPlayer.transform.position.z);
-                            base.transform.LookAt(lookAtPos);
+                            Vector3 lookAtPos = new Vector3(targetPlayer.transform.position.x, transform.position.y, targetPlayer.transform.position.z);
+                            transform.LookAt(lookAtPos);
                         }
                         else
                         {
@@ -636,10 +630,10 @@ namespace NemesisMod
                 netSyncTimer = 0.1f;
                 // Reads back the bools UpdateAnimations just set, so remote clients get
                 // exactly the local animation state.
-                bool nWalk = customAnimator != null && customAnimator.GetBool("IsWalking");
-                bool nRun = customAnimator != null && customAnimator.GetBool("IsRunning");
-                NemesisNetwork.BroadcastState(base.transform.position, base.transform.eulerAngles.y,
-                    nWalk, nRun, isHuntingInDarkness, stunTimer > 0f);
+                bool isWalking = customAnimator != null && customAnimator.GetBool("IsWalking");
+                bool isRunning = customAnimator != null && customAnimator.GetBool("IsRunning");
+                NemesisNetwork.BroadcastState(transform.position, transform.eulerAngles.y,
+                    isWalking, isRunning, isHuntingInDarkness, stunTimer > 0f);
             }
         }
 
@@ -714,7 +708,7 @@ namespace NemesisMod
         {
             // The probe point is 1.2 m ahead, so doors behind the creature are less likely to be
             // opened.
-            Vector3 checkPos = base.transform.position + (base.transform.forward * 1.2f);
+            Vector3 checkPos = transform.position + (transform.forward * 1.2f);
             DoorLock[] doors = UnityEngine.Object.FindObjectsOfType<DoorLock>();
             foreach (DoorLock door in doors)
             {
@@ -724,8 +718,8 @@ namespace NemesisMod
                 if (dist <= 3.2f)
                 {
                     // The trigger may sit on the door object or on a child.
-                    AnimatedObjectTrigger trigger = door.gameObject.GetComponent(typeof(AnimatedObjectTrigger)) as AnimatedObjectTrigger;
-                    if (trigger == null) trigger = door.GetComponentInChildren(typeof(AnimatedObjectTrigger)) as AnimatedObjectTrigger;
+                    AnimatedObjectTrigger trigger = door.gameObject.GetComponent<AnimatedObjectTrigger>();
+                    if (trigger == null) trigger = door.GetComponentInChildren<AnimatedObjectTrigger>();
                     
                     // Only doors whose trigger reports false are opened; locked doors were skipped
                     // above.
@@ -832,7 +826,7 @@ namespace NemesisMod
             {
                 if (p == null || !p.isPlayerControlled || p.isPlayerDead || !p.isInsideFactory) continue;
 
-                float dist = Vector3.Distance(base.transform.position, p.transform.position);
+                float dist = Vector3.Distance(transform.position, p.transform.position);
 
                 // PRIORITARIO: se houver alvo de rancor no alcance razoavel, sobrepoe todas as demais alvos (incl. lanterna/escuridao)
                 if (!string.IsNullOrEmpty(grudgeTargetSteamName) && p.playerUsername == grudgeTargetSteamName && dist < 50f)
