@@ -3,6 +3,7 @@ using System.Text;
 using System.Net;
 using System.IO;
 using System.Collections;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -18,7 +19,7 @@ namespace NemesisMod
     /// </summary>
     public class NemesisBrain
     {
-        # region Speech State
+        #region Speech State
         public static bool IsBusySpeaking = false;
         public static float GlobalSpeechCooldown = 0f;
         #endregion
@@ -51,7 +52,7 @@ namespace NemesisMod
             string jsonBody = "{\"contents\":[{\"parts\":[{\"text\":\"" + escapedPrompt + "\"}]}]}";
 
             // Tenta os dois modelos em ordem: 3.5 Flash Lite e depois 3.8 Flash
-            System.Collections.Generic.List<string> modelsToTry = new System.Collections.Generic.List<string>() { "gemini-3.5-flash-lite", "gemini-3.8-flash" };
+            List<string> modelsToTry = new List<string>() { "gemini-3.5-flash-lite", "gemini-3.8-flash" };
 
             // Models are tried in list order. The first one that yields non-empty extracted text
             // wins; an error or an empty answer falls through to the next model.
@@ -88,7 +89,7 @@ namespace NemesisMod
             string escapedPrompt = EscapeJson(fullPrompt);
             string jsonBody = "{\"contents\":[{\"parts\":[{\"text\":\"" + escapedPrompt + "\"}]}]}";
 
-            System.Collections.Generic.List<string> modelsToTry = new System.Collections.Generic.List<string>() { "gemini-3.5-flash-lite", "gemini-3.8-flash" };
+            List<string> modelsToTry = new List<string>() { "gemini-3.5-flash-lite", "gemini-3.8-flash" };
 
             foreach (string model in modelsToTry)
             {
@@ -121,11 +122,11 @@ namespace NemesisMod
                 {
                     // This is a process-wide setting, reassigned on each call, and it affects
                     // every later WebRequest in the process.
-                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
                     // URL: generativelanguage.googleapis.com
                     string hostName = string.Join(".", new string[] { "generativelanguage", "googleapis", "com" });
-                    var uriBuilder = new System.UriBuilder("https", hostName);
+                    var uriBuilder = new UriBuilder("https", hostName);
                     uriBuilder.Path = "v1beta/models/" + modelName + ":generateContent";
                     uriBuilder.Query = "key=" + apiKey;
 
@@ -193,7 +194,7 @@ namespace NemesisMod
                 yield break;
             }
 
-            string tempAudioPath = Path.Combine(BepInEx.Paths.CachePath, "nemesis_voice.wav");
+            string tempAudioPath = Path.Combine(Paths.CachePath, "nemesis_voice.wav");
             // SecurityElement.Escape keeps characters such as < and & in the reply from breaking
             // the SSML. Pitch -38% and rate -20% make the voice lower and slower.
             string ssml = @"
@@ -245,11 +246,11 @@ namespace NemesisMod
             {
                 try
                 {
-                    System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
                     // URL: region.tts.speech.microsoft.com
                     string hostName = string.Join(".", new string[] { region, "tts", "speech", "microsoft", "com" });
-                    var uriBuilder = new System.UriBuilder("https", hostName);
+                    var uriBuilder = new UriBuilder("https", hostName);
                     uriBuilder.Path = "cognitiveservices/v1";
 
                     HttpWebRequest reqAzure = (HttpWebRequest)WebRequest.Create(uriBuilder.Uri);
@@ -341,10 +342,8 @@ namespace NemesisMod
         /// </summary>
         private static string EscapeJson(string s)
         {
-            string bslash = @"\".ToString();
-            string dq = "\"";
-            return s.Replace(bslash, bslash + bslash)
-                    .Replace(dq, bslash + dq)
+            return s.Replace("\\", "\\\\")
+                    .Replace("\"", "\\\"")
                     .Replace("\n", " ")
                     .Replace("\r", "");
         }
@@ -364,11 +363,10 @@ namespace NemesisMod
             if (firstQuote == -1) return null;
 
             int lastQuote = firstQuote + 1;
-            string bslash = @"\".ToString();
             while (lastQuote < json.Length)
             {
                 // A quote right after a backslash belongs to the string and does not end it.
-                if (json[lastQuote] == '\"' && json[lastQuote - 1].ToString() != bslash)
+                if (json[lastQuote] == '\"' && json[lastQuote - 1] != '\\')
                 {
                     break;
                 }
