@@ -66,7 +66,7 @@ namespace NemesisMod
         {
             // Frames are dropped entirely while a reply is being produced or the cooldown is still
             // running. Nothing from that time reaches the buffer.
-            if (this.isThinking || this.cooldownTimer > 0f) return;
+            if (isThinking || cooldownTimer > 0f) return;
 
             // Taken from every frame and used later for both the 16 kHz downsample and the WAV
             // header.
@@ -91,7 +91,7 @@ namespace NemesisMod
                 lock (bufferLock) { audioBuffer.Clear(); } // Limpa buffer velho
                 
                 // Chama a rotina para esperar o jogador terminar de falar (4s no host, 3s no cliente)
-                UnityMainThreadDispatcher(() => StartCoroutine(RecordAndProcessRoutine()));
+                RunOnMainThread(() => StartCoroutine(RecordAndProcessRoutine()));
             }
 
             // 2. Se está em processo de gravação ativa, enche o buffer com os dados da rede
@@ -116,7 +116,7 @@ namespace NemesisMod
         /// StartCoroutine may only be called on the main thread. The queue is locked because this
         /// is called from the audio thread.
         /// </summary>
-        private void UnityMainThreadDispatcher(Action action)
+        private void RunOnMainThread(Action action)
         {
             lock (mainThreadActions)
             {
@@ -247,13 +247,13 @@ namespace NemesisMod
         }
 
         // --- PROCESSAMENTO REMOTO DE VOZ (Executado exclusivamente pelo Host) ---
-        public void ProcessRemoteClientVoice(GameNetcodeStuff.PlayerControllerB speakerPlayer, string speakerUsername, byte[] wavBytes, int sampleRate)
+        public void ProcessRemoteClientVoice(PlayerControllerB speakerPlayer, string speakerUsername, byte[] wavBytes, int sampleRate)
         {
             if (!NemesisNetwork.IsHost || isThinking || NemesisBrain.IsBusySpeaking || Time.time < NemesisBrain.GlobalSpeechCooldown) return;
             StartCoroutine(RemoteVoiceWrapperRoutine(speakerPlayer, speakerUsername, wavBytes, sampleRate));
         }
 
-        IEnumerator RemoteVoiceWrapperRoutine(GameNetcodeStuff.PlayerControllerB speakerPlayer, string speakerUsername, byte[] wavBytes, int sampleRate)
+        IEnumerator RemoteVoiceWrapperRoutine(PlayerControllerB speakerPlayer, string speakerUsername, byte[] wavBytes, int sampleRate)
         {
             // Blocks a second remote phrase, and the host's own, from starting while this one is
             // transcribed and answered.
@@ -265,7 +265,7 @@ namespace NemesisMod
             isThinking = false;
         }
 
-        IEnumerator ProcessTranscribedVoiceRoutine(GameNetcodeStuff.PlayerControllerB speakerPlayer, string speakerUsername, byte[] wavBytes, int sampleRate)
+        IEnumerator ProcessTranscribedVoiceRoutine(PlayerControllerB speakerPlayer, string speakerUsername, byte[] wavBytes, int sampleRate)
         {
             string spokenText = null;
             yield return StartCoroutine(TranscribeAudioUnityCoroutine(wavBytes, sampleRate, (result) => { spokenText = result; }));
@@ -330,7 +330,7 @@ namespace NemesisMod
             uriBuilder.Scheme = "https";
             uriBuilder.Host = $"{azureRegion}.stt.speech.microsoft.com";
             uriBuilder.Path = "speech/recognition/conversation/cognitiveservices/v1";
-            uriBuilder.Query = $"language=pt-BR";
+            uriBuilder.Query = "language=pt-BR";
             string url = uriBuilder.Uri.ToString();
 
             Plugin.Log.LogInfo($"[NEMESIS DEBUG] Conectando em: {url}");
