@@ -111,16 +111,16 @@ namespace NemesisMod
 
             // With one channel, the sample count equals the data length; 16,000 bytes at 8000 Hz
             // play for 2 s.
-            AudioClip bouncedClip = AudioClip.Create("NemesisRemoteVoice", dataLen, 1, sampleRate, false);
-            bouncedClip.SetData(samples, 0);
+            AudioClip voiceClip = AudioClip.Create("NemesisRemoteVoice", dataLen, 1, sampleRate, false);
+            voiceClip.SetData(samples, 0);
 
             Instance.voiceSource.spatialBlend = 1.0f;
             // Pitch 0.92 also slows playback, stretching a 2 s clip to about 2.17 s.
             Instance.voiceSource.pitch = 0.92f;
             Instance.voiceSource.volume = 1.0f;
-            Instance.voiceSource.PlayOneShot(bouncedClip);
+            Instance.voiceSource.PlayOneShot(voiceClip);
             // Freed once played; the slower pitch lengthens the playing time.
-            UnityEngine.Object.Destroy(bouncedClip, bouncedClip.length / 0.92f);
+            UnityEngine.Object.Destroy(voiceClip, voiceClip.length / Instance.voiceSource.pitch);
             Plugin.Log.LogInfo("[NEMESIS CLIENTE] Reproduzindo voz 3D do Nemesis!");
         }
 
@@ -214,12 +214,12 @@ namespace NemesisMod
                 eyeLightObj.transform.SetParent(visualObj.transform);
                 eyeLightObj.transform.localPosition = new Vector3(0f, 1.02f, 0.12f);
             }
-            Light lt = eyeLightObj.AddComponent<Light>();
-            lt.type = LightType.Point;
-            lt.color = new Color(1f, 0.05f, 0.05f);
-            lt.intensity = 5.5f;
-            lt.range = 2.2f;
-            lt.shadows = LightShadows.None;
+            Light eyeLight = eyeLightObj.AddComponent<Light>();
+            eyeLight.type = LightType.Point;
+            eyeLight.color = new Color(1f, 0.05f, 0.05f);
+            eyeLight.intensity = 5.5f;
+            eyeLight.range = 2.2f;
+            eyeLight.shadows = LightShadows.None;
 
             // 3D VOICE
             voiceSource = gameObject.AddComponent<AudioSource>();
@@ -227,8 +227,8 @@ namespace NemesisMod
             voiceSource.maxDistance = 30f;
             voiceSource.rolloffMode = AudioRolloffMode.Linear;
 
-            AudioReverbFilter bouncedReverb = gameObject.AddComponent<AudioReverbFilter>();
-            bouncedReverb.reverbPreset = AudioReverbPreset.Cave;
+            AudioReverbFilter reverbFilter = gameObject.AddComponent<AudioReverbFilter>();
+            reverbFilter.reverbPreset = AudioReverbPreset.Cave;
             AudioDistortionFilter distFilter = gameObject.AddComponent<AudioDistortionFilter>();
             distFilter.distortionLevel = 0.35f;
             AudioEchoFilter echoFilter = gameObject.AddComponent<AudioEchoFilter>();

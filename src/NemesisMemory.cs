@@ -93,8 +93,8 @@ namespace NemesisMod
             // The leading "\n" plus AppendLine leaves a blank line between the two sections.
             sb.AppendLine("\n=== O QUE ACONTECEU NESTA PARTIDA HOJE ===");
             // Passa os últimos 15 eventos da sessão atual pra não estourar o contexto do Gemini
-            int recentEventsCount = Math.Max(0, CurrentSessionEvents.Count - 15);
-            for (int i = recentEventsCount; i < CurrentSessionEvents.Count; i++)
+            int firstRecentEvent = Math.Max(0, CurrentSessionEvents.Count - 15);
+            for (int i = firstRecentEvent; i < CurrentSessionEvents.Count; i++)
             {
                 sb.AppendLine($"- {CurrentSessionEvents[i]}");
             }
